@@ -1,0 +1,39 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Souffleur.Backend;
+
+/// <summary>
+/// A null TraceId is left out of the written JSON instead of being sent as null; every envelope in
+/// this file follows the same rule.
+/// </summary>
+public record RequestEnvelope(
+    int Id,
+    SuggestionRequest Request,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    string? TraceId = null
+);
+
+public record ResponseEnvelope(
+    int Id,
+    Suggestion Suggestion,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    string? TraceId = null
+);
+
+public record DeltaEnvelope(
+    int Id,
+    string Delta,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    string? TraceId = null
+);
+
+public record ProviderErrorEnvelope(
+    string Type,
+    int Id,
+    string Provider,
+    string Code,
+    string Error,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    string? TraceId = null
+);
