@@ -15,6 +15,9 @@ using Souffleur.Backend;
 ///   client -> { "type":"timing", "traceId":"...", "status":"...", "stages":{ ... } }
 ///   broker -> { "type":"started", "engine":"...", "externalData":false }
 ///   broker -> { "type":"error", "message":"..." }
+///   broker -> { "id":3, "delta":"...", "traceId":"..." }
+///   broker -> { "id":3, "suggestion":{ "type":"answer", "text":"...", "source":"...", "ttlMs":20000 }, "traceId":"..." }
+///   broker -> { "type":"provider-error", "id":3, "provider":"...", "code":"PrivacyGate", "error":"...", "traceId":"..." }
 /// </summary>
 public partial class Program
 {
@@ -145,6 +148,50 @@ public partial class Program
             // Completions are independent because every response carries the request id.
             var operations = new ConcurrentDictionary<int, RequestOperation>();
             var telemetry = new LatencyTelemetrySession(metrics, engine.Provider.Id, engine.Provider.Model ?? "none");
+
+            // Streams one request's suggestion to the socket and closes its trace with the
+            // server status. It never faults: the cleanup below awaits it.
+            async Task PublishCompletion(int id, SuggestionRequest request, RequestOperation operation)
+            {
+                var status = "cancelled";
+                var slotTaken = false;
+                try
+                {
+                    await requestSlots.WaitAsync(operation.Token);
+                    slotTaken = true;
+                    operation.Timing.BrokerStarted();
+                    await foreach (var item in SuggestionStreaming.From(engine, operation.Timing).StreamAsync(request, operation.Token))
+                    {
+                        // A cancel that lands between two items stops the frames that follow.
+                        operation.Token.ThrowIfCancellationRequested();
+                        // Only the first release is kept, so this marks the first frame sent.
+                        operation.Timing.PrivacyClearedRelease();
+                        if (item is SuggestionDelta delta)
+                        {
+                            await Send(new DeltaEnvelope(id, delta.Delta, operation.WireTraceId), ctx.RequestAborted);
+                        }
+                        else if (item is SuggestionFinal final)
+                        {
+                            await Send(new ResponseEnvelope(id, final.Suggestion, operation.WireTraceId), ctx.RequestAborted);
+                            metrics.Suggested();
+                            status = "success";
+                        }
+                    }
+                }
+                catch (ProviderException ex)
+                {
+                    status = "provider-error";
+                    await SendError(id, new ProviderErrorEnvelope("provider-error", id, ex.Provider, ex.Code.ToString(), ex.Message, operation.WireTraceId));
+                }
+                catch (OperationCanceledException) { /* cancelled by the client or the session end */ }
+                catch (WebSocketException) { /* the connection is already gone */ }
+                finally
+                {
+                    if (slotTaken) requestSlots.Release();
+                    telemetry.Complete(operation.CorrelationId, status);
+                }
+            }
+
             metrics.SessionStarted();
             bool started = false;
             try
@@ -239,7 +286,7 @@ public partial class Program
                     operation.Ready.SetResult();
                     // Cleanup runs however the task ends, so the id becomes reusable and the
                     // linked token source is released.
-                    operation.Task.ContinueWith(_ =>
+                    operation.Task.ContinueWith(completed =>
                     {
                         operations.TryRemove(id, out _);
                         operation.Dispose();

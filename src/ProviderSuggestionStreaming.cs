@@ -18,6 +18,14 @@ public enum ProviderErrorCode
     RequestFailed = 4,
 }
 
+/// <summary>A provider failure that the broker reports to the client as a provider-error frame.</summary>
+public sealed class ProviderException(string provider, ProviderErrorCode code, string message)
+    : Exception(message)
+{
+    public string Provider { get; } = provider;
+    public ProviderErrorCode Code { get; } = code;
+}
+
 /// <summary>
 /// Incremental suggestion provider contract. Implementations emit
 /// deltas from an already reviewed request and finish with exactly
@@ -28,6 +36,14 @@ public interface IStreamingSuggestionEngine : ISuggestionEngine
     IAsyncEnumerable<SuggestionStreamItem> StreamAsync(
         SuggestionRequest req,
         CancellationToken ct = default);
+}
+
+/// <summary>
+/// Marks an engine whose deltas come from the provider as it produces them, so their arrival
+/// times count as provider first events.
+/// </summary>
+public interface IGenuineStreamingSuggestionEngine : IStreamingSuggestionEngine
+{
 }
 
 public interface IProviderTimingObserver

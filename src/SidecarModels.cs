@@ -7,6 +7,20 @@ namespace Souffleur.Backend;
 /// A null TraceId is left out of the written JSON instead of being sent as null; every envelope in
 /// this file follows the same rule.
 /// </summary>
+/// <summary>
+/// A frame from the client: start, request, cancel or timing; each type reads only its own fields.
+/// </summary>
+public record ClientMessage(
+    string? Type,
+    int? Id,
+    string? TraceId,
+    bool? Consent,
+    string? Playbook,
+    SuggestionRequest? Request,
+    string? Status,
+    ClientTimingStages? Stages
+);
+
 public record RequestEnvelope(
     int Id,
     SuggestionRequest Request,
