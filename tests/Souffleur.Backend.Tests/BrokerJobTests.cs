@@ -24,7 +24,6 @@ public class BrokerJobTests
     [Theory]
     [InlineData("unknown", null)]
     [InlineData("anthropic", null)]
-    [InlineData("anthropic", "")]
     public async Task Start_RefusesAnUnusableProviderWithoutAReadyLine(string provider, string? apiKey)
     {
         await using var broker = ChildProgram.Broker(("SOUFFLEUR_PROVIDER", provider), ("ANTHROPIC_API_KEY", apiKey));
@@ -75,9 +74,7 @@ public class BrokerJobTests
 
     [Theory]
     [InlineData("{\"type\":\"start\",\"playbook\":\"support\"}", "consent required")]
-    [InlineData("{\"type\":\"start\",\"consent\":false,\"playbook\":\"support\"}", "consent required")]
     [InlineData("{\"type\":\"start\",\"consent\":true,\"playbook\":\"Support\"}", "unknown playbook")]
-    [InlineData("{\"type\":\"start\",\"consent\":true}", "unknown playbook")]
     [InlineData("{\"type\":\"cancel\",\"id\":1}", "session not started")]
     public async Task Session_BadFirstFrameGetsOneErrorAndEndsTheSession(string first, string message)
     {

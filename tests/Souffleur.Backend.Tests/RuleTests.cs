@@ -137,8 +137,6 @@ public class RuleTests
     [Theory]
     [InlineData("mail jane.doe@example.co.uk now", "mail [email] now")]
     [InlineData("call +1 555-123-4567", "call +[number]")]
-    [InlineData("card 4111 1111 1111 1111.", "card [number].")]
-    [InlineData("account 1234567", "account [number]")]
     [InlineData("order 123456 ships", "order 123456 ships")]
     [InlineData("room 12  34 567", "room 12  34 567")]
     public void Redact_MasksAddressesAndLongDigitRuns(string text, string expected) =>

@@ -59,10 +59,17 @@ internal sealed class Session : IAsyncDisposable
         return frames;
     }
 
-    public async ValueTask DisposeAsync()
+    /// <summary>Closes the session; the broker's answer to the close handshake shows that it was still live.</summary>
+    public async Task<WebSocketCloseStatus?> Close()
     {
         if (_socket.State == WebSocketState.Open)
             await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None);
+        return _socket.CloseStatus;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Close();
         _socket.Dispose();
     }
 }
