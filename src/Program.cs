@@ -162,7 +162,8 @@ public partial class Program
                     operation.Timing.BrokerStarted();
                     await foreach (var item in SuggestionStreaming.From(engine, operation.Timing).StreamAsync(request, operation.Token))
                     {
-                        // A cancel that lands between two items stops the frames that follow.
+                        // A cancel that lands between two items stops the frames that follow. Sends
+                        // take the connection's token: a send cancelled midway aborts the socket.
                         operation.Token.ThrowIfCancellationRequested();
                         // Only the first release is kept, so this marks the first frame sent.
                         operation.Timing.PrivacyClearedRelease();
