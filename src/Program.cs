@@ -131,8 +131,11 @@ public partial class Program
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         // Answering the peer's close completes the close handshake; the caller
-                        // then leaves the loop without parsing anything.
-                        await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", ct);
+                        // then leaves the loop without parsing anything. The close frame is a
+                        // write too, so it waits for the send gate like a pump's frames.
+                        await sendGate.WaitAsync(ct);
+                        try { await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", ct); }
+                        finally { sendGate.Release(); }
                         return (string.Empty, true);
                     }
                     ms.Write(buffer, 0, result.Count);

@@ -103,6 +103,8 @@ public class BrokerJobTests
         await session.Request(3, new("manager", "commitment", "Other: hi\nUser: I will send the report by Friday. Thanks.", []));
         await session.Request(4, new("manager", "statement", "User: We agreed on the new vendor.", []));
         var frames = await session.ReceiveAnswers(4);
+        // At most two requests run at once: no third one starts before the first answer.
+        Assert.InRange(frames.TakeWhile(f => !f.TryGetProperty("suggestion", out _)).Select(f => f.GetProperty("id").GetInt32()).Distinct().Count(), 1, 2);
 
         Suggestion Answer(int id)
         {
