@@ -33,10 +33,8 @@ public sealed class ProtectedExternalStreamingSuggestionEngine(
         SuggestionRequest req,
         CancellationToken ct = default)
     {
-        // Evidence checking uses the request as the caller passed it.
-        var originalRequest = req;
         var suggestion = await inner.SuggestAsync(req, ct);
-        return Protect(originalRequest, suggestion);
+        return Protect(req, suggestion);
     }
 
     public async IAsyncEnumerable<SuggestionStreamItem> StreamAsync(
