@@ -148,8 +148,6 @@ internal static class LatencyStages
 
 internal sealed class LatencyBucket(string provider, string model)
 {
-    private string provider = provider;
-    private string model = model;
     private readonly Dictionary<string, long> _counts = new(StringComparer.Ordinal)
     {
         ["success"] = 0,
