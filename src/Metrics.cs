@@ -230,8 +230,8 @@ internal sealed class StageSamples
         {
             sampleCount = _total,
             window = _count,
-            median = (double?)Percentile(ordered, .5),
-            p95 = (double?)Percentile(ordered, .95),
+            median = Percentile(ordered, .5),
+            p95 = Percentile(ordered, .95),
             stateReason = (string?)null
         };
     }
