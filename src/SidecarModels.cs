@@ -4,10 +4,6 @@ using System.Text.Json.Serialization;
 namespace Souffleur.Backend;
 
 /// <summary>
-/// A null TraceId is left out of the written JSON instead of being sent as null; every envelope in
-/// this file follows the same rule.
-/// </summary>
-/// <summary>
 /// A frame from the client: start, request, cancel or timing; each type reads only its own fields.
 /// </summary>
 public record ClientMessage(
@@ -21,6 +17,10 @@ public record ClientMessage(
     ClientTimingStages? Stages
 );
 
+/// <summary>
+/// A null TraceId is left out of the written JSON instead of being sent as null; every envelope in
+/// this file follows the same rule.
+/// </summary>
 public record RequestEnvelope(
     int Id,
     SuggestionRequest Request,
