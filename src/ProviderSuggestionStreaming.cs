@@ -96,7 +96,7 @@ internal sealed class ObservedStreamingSuggestionEngine(
                     break;
                 // Completion is recorded when the final item arrives, before it is yielded, so
                 // time spent by the consumer is not counted.
-                case SuggestionFinal final:
+                case SuggestionFinal:
                     timing.ProviderCompleted();
                     break;
             }
